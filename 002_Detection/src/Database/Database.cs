@@ -1,4 +1,5 @@
 using CellAPI.Scanning;
+using System;
 using System.Net;
 using System.Threading.Tasks;
 
@@ -12,8 +13,8 @@ namespace CellAPI.Database
             {
                 using (WebClient databaseDownloader = new WebClient())
                 {
-                    var url = "https://signatures.example/signature.cas";
-                    databaseDownloader.DownloadData(url);
+                    var url = Environment.GetEnvironmentVariable("CELL_SIGNATURE_URL") ?? "https://signatures.example/signature.cas";
+                    databaseDownloader.DownloadFile(url, "signature.cas");
                 }
                 return "signature.cas";
             }

@@ -112,7 +112,7 @@ namespace CellAPI.Detection.HeuristicEngine
                 {
                     string executablePath = GetExecutablePath(process);
 
-                    if (executablePath.Equals(filePath, StringComparison.OrdinalIgnoreCase))
+                    if (filePath.Equals(executablePath, StringComparison.OrdinalIgnoreCase))
                     {
                         return process.Id;
                     }
@@ -146,7 +146,7 @@ namespace CellAPI.Detection.HeuristicEngine
             int scores = 0;
 
             
-            string startUpPath = isStartUp(fileInfo.FullName);
+            string startUpPath = CheckStartup ? isStartUp(fileInfo.FullName) : string.Empty;
 
             int pid = isRunning(fileInfo.FullName);
 
