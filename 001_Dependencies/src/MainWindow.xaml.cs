@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Windows;
@@ -97,8 +98,6 @@ namespace Cell_Antivirus
 
         private async Task StartScanAsync(IEnumerable<string> paths, string scanType)
         {
-            await Database.GetDatabaseAsync("cas");
-
             // Disable buttons and show scanning state
             Dispatcher.Invoke(() =>
             {
@@ -109,6 +108,8 @@ namespace Cell_Antivirus
 
             try
             {
+                await Database.GetDatabaseAsync("cas");
+
                 // Load signatures
                 if (!File.Exists(sha256Files))
                 {
@@ -128,6 +129,8 @@ namespace Cell_Antivirus
 
                 // Launch scans concurrently (one task per path)
                 await Task.WhenAll(paths.Select(path => Task.Run(() => ScanDirectory(path))));
+
+                Dispatcher.Invoke(() => ScanResultsItem.Content = $"{scanType} Completed!");
             }
             catch (Exception ex)
             {
@@ -138,7 +141,6 @@ namespace Cell_Antivirus
                 Dispatcher.Invoke(() =>
                 {
                     LastScanTime.Content = $"Last Scan: {DateTime.Now}";
-                    ScanResultsItem.Content = $"{scanType} Completed!";
                     btnQuickScan.IsEnabled = true;
                     btnFullScan.IsEnabled = true;
                 });
@@ -236,7 +238,7 @@ namespace Cell_Antivirus
         {
             try
             {
-                if (!File.Exists(filePath)) return false;
+                if (!File.Exists(filePath) || !IsSignatureValid(filePath)) return false;
                 X509Certificate cert = X509Certificate.CreateFromSignedFile(filePath);
                 var cert2 = new X509Certificate2(cert);
 
@@ -256,6 +258,54 @@ namespace Cell_Antivirus
             {
                 return false;
             }
+        }
+
+        // Verifies the file's embedded Authenticode signature against its contents (WinVerifyTrust)
+        private static bool IsSignatureValid(string filePath)
+        {
+            var fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = filePath };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            try
+            {
+                var data = new WinTrustData { cbStruct = Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+                return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
         }
     }
 }

@@ -30,7 +30,9 @@ namespace CellAPI.Tests
             });
 
             Environment.SetEnvironmentVariable("CELL_SIGNATURE_URL", $"http://127.0.0.1:{port}/signature.cas");
-            Assert.Equal("signature.cas", await CellAPI.Database.Database.GetDatabaseAsync("cas"));
+            Task<string> download = CellAPI.Database.Database.GetDatabaseAsync("cas");
+            Assert.False(download.IsCompleted);
+            Assert.Equal("signature.cas", await download);
             await serve;
             Assert.Equal(list, File.ReadAllText("signature.cas"));
             Assert.Null(await CellAPI.Database.Database.GetDatabaseAsync("txt"));

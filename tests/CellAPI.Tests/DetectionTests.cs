@@ -32,6 +32,7 @@ namespace CellAPI.Tests
             var hashes = new List<string> { "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad" };
 
             Assert.Equal("https://www.virustotal.com/gui/file/" + hashes[0], Signature.ParseFile(listed, hashes));
+            using (new FileStream(listed, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             Assert.Null(Signature.ParseFile(WriteFile("other.bin", 3), hashes));
             Assert.Null(Signature.ParseFile(Path.Combine(root, "missing.bin"), hashes));
         }

@@ -14,7 +14,7 @@ namespace CellAPI.Database
                 using (WebClient databaseDownloader = new WebClient())
                 {
                     var url = Environment.GetEnvironmentVariable("CELL_SIGNATURE_URL") ?? "https://signatures.example/signature.cas";
-                    databaseDownloader.DownloadFile(url, "signature.cas");
+                    await databaseDownloader.DownloadFileTaskAsync(url, "signature.cas");
                 }
                 return "signature.cas";
             }

@@ -13,9 +13,10 @@ namespace CellAPI.Detection
         {
             try
             {
-                FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using SHA256 sha256 = SHA256.Create();
 
-                string fileHash = BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "").ToLower();
+                string fileHash = BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "").ToLower();
                 if (sha256Hashes.Contains(fileHash))
                 {
                     return "https://www.virustotal.com/gui/file/" + fileHash;

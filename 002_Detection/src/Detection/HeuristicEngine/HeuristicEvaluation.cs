@@ -69,9 +69,9 @@ namespace CellAPI.Detection.HeuristicEngine
                     var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(loc, true);
 
             
-                    foreach (var valueName in key.GetValueNames())
+                    foreach (var valueName in key?.GetValueNames() ?? Array.Empty<string>())
                     {
-                        var value = (string)key.GetValue(valueName, string.Empty);
+                        var value = key.GetValue(valueName, string.Empty) as string ?? string.Empty;
                         if (value.ToLower().Contains(filePath.ToLower()))
                         {
 
@@ -86,7 +86,7 @@ namespace CellAPI.Detection.HeuristicEngine
 
                     foreach (var valueName in key2.GetValueNames())
                     {
-                        var value = (string)key2.GetValue(valueName, string.Empty);
+                        var value = key2.GetValue(valueName, string.Empty) as string ?? string.Empty;
                         if (value.ToLower().Contains(filePath.ToLower()))
                         {
 
