@@ -52,8 +52,6 @@ namespace CellAPI.Detection.HeuristicEngine
         public string isStartUp(string filePath)
         {
 
-            string path = string.Empty;
-
             string[] locations =
             {
                     "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon",
@@ -100,7 +98,7 @@ namespace CellAPI.Detection.HeuristicEngine
                 }
                 
             }
-            return path;
+            return string.Empty;
         }
 
         public int isRunning(string filePath)
